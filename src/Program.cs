@@ -72,7 +72,7 @@ namespace s32gSerialBoot
                         }
                         else
                         {
-                            printf("ERROR: the number of arguments for 'run' is 6\n");
+                            printf("ERROR: the number of arguments for 'load_to_run' is 6\n");
                         }
                         break;
                     default:
