@@ -162,11 +162,11 @@ namespace s32gSerialBoot.Tests
 
         // With no answer at all, both give up after five tries.
         [Theory]
-        [InlineData("ping", "the target is not responding properly")]
-        [InlineData("run", "the target is not running the overriden bootloader")]
-        public void GivesUpWhenTheBoardDoesNotAnswer(string command, string error)
+        [InlineData("the target is not responding properly", "ping", "115200")]
+        [InlineData("the target is not running the overriden bootloader", "run", "115200", "A53", "0x340a0000")]
+        public void GivesUpWhenTheBoardDoesNotAnswer(string error, string command, params string[] rest)
         {
-            string[] args = command == "run" ? new[] { "run", board.Path, "115200", "A53", "0x340a0000" } : new[] { "ping", board.Path, "115200" };
+            string[] args = new[] { command, board.Path }.Concat(rest).ToArray();
             string output = Tool.Run(args);
             Assert.Equal(5, output.Split("ERROR: attempted to connect").Length - 1);
             Assert.Contains("ERROR: " + error, output);
