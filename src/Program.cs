@@ -365,6 +365,7 @@ namespace s32gSerialBoot
             // one stop bit and no parity, which is what the replaced loader talks.
             if(!openComPort(portNum, (int)baud,2,1))
             {
+                fl.Close();
                 return;
             }
 
@@ -772,6 +773,13 @@ namespace s32gSerialBoot
 
             }
 
+            // The core is checked before the port is opened, so that no frame is left unfinished.
+            if (core != "A53" && core != "M7")
+            {
+                printf("ERROR: Invalid core argument, valid strings are: A53 or M7");
+                return;
+            }
+
             portNum = port;
             if (!openComPort(portNum, (int)baud,1,3))
             {
@@ -838,8 +846,7 @@ namespace s32gSerialBoot
             }
             else
             {
-                // By this point the 0xAA frame and address have already been sent. Closing here
-                // leaves that frame without its last bytes.
+                // Not reached: the core was checked before the port was opened.
                 ComPort.Close();
                 printf("ERROR: Invalid core argument, valid strings are: A53 or M7");
                 return;

@@ -152,12 +152,10 @@ namespace s32gSerialBoot.Tests
         }
 
         [Fact]
-        public void RunRefusesAnUnknownCore()
+        public void RunRefusesAnUnknownCoreBeforeSendingAnything()
         {
-            Process tool = Tool.Start("run", board.Path, "115200", "a53", "0x340a0000");
-            Assert.Equal("77", board.Read(1));
-            board.Reply(0xCC);
-            Assert.Contains("Invalid core argument", Tool.Output(tool));
+            Assert.Contains("Invalid core argument", Tool.Run("run", board.Path, "115200", "a53", "0x340a0000"));
+            Assert.Equal(0, board.Waiting);
         }
 
         // With no answer at all, both give up after five tries.
