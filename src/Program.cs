@@ -167,24 +167,24 @@ namespace s32gSerialBoot
 
                 if (1==stopbit)
                 {
-                    ComPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), "One");
+                    ComPort.StopBits = StopBits.One;
                 }
                 else
                 {
-                    ComPort.StopBits = (StopBits)Enum.Parse(typeof(StopBits), "Two");
+                    ComPort.StopBits = StopBits.Two;
                 }
-                ComPort.Handshake = (Handshake)Enum.Parse(typeof(Handshake), "None");
+                ComPort.Handshake = Handshake.None;
                 if (1 == parity)
                 {
-                    ComPort.Parity = (Parity)Enum.Parse(typeof(Parity), "Even");
+                    ComPort.Parity = Parity.Even;
                 }
                 else if(2==parity)
                 {
-                    ComPort.Parity = (Parity)Enum.Parse(typeof(Parity), "Odd");
+                    ComPort.Parity = Parity.Odd;
                 }
                 else
                 {
-                    ComPort.Parity = (Parity)Enum.Parse(typeof(Parity), "None");
+                    ComPort.Parity = Parity.None;
                 }
                 try
                 {
