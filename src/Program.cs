@@ -475,8 +475,8 @@ namespace s32gSerialBoot
             // gives 0x3409 + 0x0000 + 0x1000 + 0x0000 = 0x4409.
             checksum += (int)(tar_address & 0x0000ffff);
             checksum += (int)((tar_address >> 16) & 0x0000ffff);
-            checksum += (int)((buffersize) & 0x0000ffff);
-            checksum += (int)((buffersize >> 16) & 0x0000ffff);
+            checksum += buffersize & 0x0000ffff;
+            checksum += (buffersize >> 16) & 0x0000ffff;
 
             // Folds any carry out of 16 bits by subtracting 0xFFFF, which is end-around-carry
             // addition. For example, 0x1FFFE becomes 0xFFFF.
@@ -497,12 +497,12 @@ namespace s32gSerialBoot
             {
                 if (i + 1 < buf.Length)
                 {
-                    b1[0] = (byte)buf[i];
-                    b1[1] = (byte)buf[i + 1];
+                    b1[0] = buf[i];
+                    b1[1] = buf[i + 1];
                 }
                 else
                 {
-                    b1[0] = (byte)buf[i];
+                    b1[0] = buf[i];
                     b1[1] = 0;
                 }
 
@@ -664,10 +664,10 @@ namespace s32gSerialBoot
                 checksum += (int)((entry_address >> 16) & 0x0000ffff);
                 while (checksum > 0xFFFF)
                     checksum -= 0xFFFF;
-                checksum += (int)((buffersize) & 0x0000ffff);
+                checksum += buffersize & 0x0000ffff;
                 while (checksum > 0xFFFF)
                     checksum -= 0xFFFF;
-                checksum += (int)((buffersize >> 16) & 0x0000ffff);
+                checksum += (buffersize >> 16) & 0x0000ffff;
                 while (checksum > 0xFFFF)
                     checksum -= 0xFFFF;
 
@@ -689,15 +689,15 @@ namespace s32gSerialBoot
             {
                 if (i + 1 < buf.Length)
                 {
-                    b1[0] = (byte)buf[i];
+                    b1[0] = buf[i];
                     ComPort.Write(new byte[] { b1[0] }, 0, 1);
-                    b1[1] = (byte)buf[i + 1];
+                    b1[1] = buf[i + 1];
                     ComPort.Write(new byte[] { b1[1] }, 0, 1);
 
                 }
                 else
                 {
-                    b1[0] = (byte)buf[i];
+                    b1[0] = buf[i];
                     ComPort.Write(new byte[] { b1[0] }, 0, 1);
                     b1[1] = 0;
                 }
