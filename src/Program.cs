@@ -282,8 +282,7 @@ namespace s32gSerialBoot
         /// </summary>
         static void uart_txrx(byte b )
         {
-            byte[] bTx0 = new byte[] { b };
-            ComPort.Write(bTx0, 0, 1);
+            ComPort.Write(new byte[] { b }, 0, 1);
          
         }
 
@@ -292,8 +291,7 @@ namespace s32gSerialBoot
         /// </summary>
         static void uart_txrx(byte[] bytes)
         {
-            int len = bytes.Length;
-            for(int i=0;i<len;i++)
+            for(int i=0;i<bytes.Length;i++)
             {
                 ComPort.Write(bytes, i, 1);
             }
@@ -309,7 +307,6 @@ namespace s32gSerialBoot
         {
            
             uint baud;
-            string portNum = port;
             UInt32 download_address;
             UInt32 hw_start_addr;
 
@@ -363,7 +360,7 @@ namespace s32gSerialBoot
 
             // Two stop bits and even parity for the built-in boot loader. The other commands use
             // one stop bit and no parity, which is what the replaced loader talks.
-            if(!openComPort(portNum, (int)baud,2,1))
+            if(!openComPort(port, (int)baud,2,1))
             {
                 fl.Close();
                 return;
@@ -406,8 +403,6 @@ namespace s32gSerialBoot
         {
 
             uint baud;
-            string portNum = port;
-            string binary_source = file;
             UInt32 tar_address;
             int buffersize;
             int checksum = 0;
@@ -436,7 +431,7 @@ namespace s32gSerialBoot
 
 
 
-            if (!openComPort(portNum, (int)baud,1,3))
+            if (!openComPort(port, (int)baud,1,3))
             {
                 return;
             }
@@ -445,7 +440,7 @@ namespace s32gSerialBoot
             BinaryReader fl;
             try
             {
-                fs = File.Open(binary_source, FileMode.Open);
+                fs = File.Open(file, FileMode.Open);
                 fl = new BinaryReader(fs);
             }
             catch (FileNotFoundException)
@@ -551,8 +546,6 @@ namespace s32gSerialBoot
         {
 
             uint baud;
-            string portNum = port;
-            string binary_source = file;
             UInt32 tar_address;
             UInt32 entry_address;
             int buffersize;
@@ -604,7 +597,7 @@ namespace s32gSerialBoot
                 return;
             }
 
-            if (!openComPort(portNum, (int)baud,1,3))
+            if (!openComPort(port, (int)baud,1,3))
             {
                 return;
             }
@@ -613,7 +606,7 @@ namespace s32gSerialBoot
             BinaryReader fl;
             try
             {
-                fs = File.Open(binary_source, FileMode.Open);
+                fs = File.Open(file, FileMode.Open);
                 fl = new BinaryReader(fs);
             }
             catch (FileNotFoundException)
@@ -744,7 +737,6 @@ namespace s32gSerialBoot
         static void execute(string port, string baudrate, string core, string address)
         {
             uint baud = 0;
-            string portNum;
             UInt32 start_address;
             byte resp = 0;
             int cnt;
@@ -780,8 +772,7 @@ namespace s32gSerialBoot
                 return;
             }
 
-            portNum = port;
-            if (!openComPort(portNum, (int)baud,1,3))
+            if (!openComPort(port, (int)baud,1,3))
             {
                 return;
             }
@@ -896,7 +887,6 @@ namespace s32gSerialBoot
         {
 
             uint baud;
-            string portNum = port;
 
             byte resp=0x00;
 
@@ -913,7 +903,7 @@ namespace s32gSerialBoot
             }
 
 
-            if (!openComPort(portNum, (int)baud,1,3))
+            if (!openComPort(port, (int)baud,1,3))
             {
                 return;
             }
