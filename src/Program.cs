@@ -215,24 +215,24 @@ namespace s32gSerialBoot
         /// </summary>
         static void sendSerialBootMarker()
         {
-            uart_txrx(0xfe);
-            uart_txrx(0xed);
-            uart_txrx(0xfa);
-            uart_txrx(0xce);
-            uart_txrx(0xca);
-            uart_txrx(0xfe);
-            uart_txrx(0xbe);
-            uart_txrx(0xef);
+            uart_tx(0xfe);
+            uart_tx(0xed);
+            uart_tx(0xfa);
+            uart_tx(0xce);
+            uart_tx(0xca);
+            uart_tx(0xfe);
+            uart_tx(0xbe);
+            uart_tx(0xef);
         }
         /// <summary>
         /// Four fixed header bytes that follow the marker. They are sent exactly as listed.
         /// </summary>
         static void sendSerialImageHeader()
         {
-            uart_txrx(0xD8);
-            uart_txrx(0x00);
-            uart_txrx(0x00);
-            uart_txrx(0x60);
+            uart_tx(0xD8);
+            uart_tx(0x00);
+            uart_tx(0x00);
+            uart_tx(0x60);
         }
         /// <summary>
         /// Pads the header with 48 bytes of 0xFF before the image data.
@@ -241,7 +241,7 @@ namespace s32gSerialBoot
         {
             for (int i = 0; i < 48; i++)
             {
-                uart_txrx(0xff);
+                uart_tx(0xff);
             }               
         }
         /// <summary>
@@ -250,10 +250,10 @@ namespace s32gSerialBoot
         /// </summary>
         static void sendSerialDownloadAddress(UInt32 address)
         {
-            uart_txrx((byte)((address & 0x000000ff)));
-            uart_txrx((byte)((address & 0x0000ff00) >> 8));
-            uart_txrx((byte)((address & 0x00ff0000) >> 16));
-            uart_txrx((byte)((address & 0xff000000) >> 24));
+            uart_tx((byte)((address & 0x000000ff)));
+            uart_tx((byte)((address & 0x0000ff00) >> 8));
+            uart_tx((byte)((address & 0x00ff0000) >> 16));
+            uart_tx((byte)((address & 0xff000000) >> 24));
         }
         /// <summary>
         /// Same little-endian layout as the download address. This is the address the boot loader
@@ -261,10 +261,10 @@ namespace s32gSerialBoot
         /// </summary>
         static void sendSerialBootAddress(UInt32 address)
         {
-            uart_txrx((byte)((address & 0x000000ff)));
-            uart_txrx((byte)((address & 0x0000ff00) >> 8));
-            uart_txrx((byte)((address & 0x00ff0000) >> 16));
-            uart_txrx((byte)((address & 0xff000000) >> 24));
+            uart_tx((byte)((address & 0x000000ff)));
+            uart_tx((byte)((address & 0x0000ff00) >> 8));
+            uart_tx((byte)((address & 0x00ff0000) >> 16));
+            uart_tx((byte)((address & 0xff000000) >> 24));
         }
         static void sendSerialBootLength( UInt32 length)
         {
@@ -272,15 +272,15 @@ namespace s32gSerialBoot
             // as 0x80001000, which is 00 10 00 80 on the wire. Lengths of 2 GiB or more already
             // have that bit set and cannot be told apart from smaller ones.
             length |= 0x80000000;
-            uart_txrx((byte)((length & 0x000000ff)));
-            uart_txrx((byte)((length & 0x0000ff00) >> 8));
-            uart_txrx((byte)((length & 0x00ff0000) >> 16));
-            uart_txrx((byte)((length & 0xff000000) >> 24));
+            uart_tx((byte)((length & 0x000000ff)));
+            uart_tx((byte)((length & 0x0000ff00) >> 8));
+            uart_tx((byte)((length & 0x00ff0000) >> 16));
+            uart_tx((byte)((length & 0xff000000) >> 24));
         }
         /// <summary>
-        /// Despite the name, this only transmits and never reads a reply.
+        /// Transmits one byte and reads no reply.
         /// </summary>
-        static void uart_txrx(byte b )
+        static void uart_tx(byte b )
         {
             ComPort.Write(new byte[] { b }, 0, 1);
          
@@ -289,7 +289,7 @@ namespace s32gSerialBoot
         /// <summary>
         /// Writes one byte per call instead of one bulk write.
         /// </summary>
-        static void uart_txrx(byte[] bytes)
+        static void uart_tx(byte[] bytes)
         {
             for(int i=0;i<bytes.Length;i++)
             {
@@ -382,7 +382,7 @@ namespace s32gSerialBoot
             while (fl.BaseStream.Position < fl.BaseStream.Length)
             {
                 byte[] bytes = fl.ReadBytes(64);
-                uart_txrx(bytes);
+                uart_tx(bytes);
                 bytesTransfered += bytes.Length;
                 ctr++;
                 if (ctr % 64 == 0)
